@@ -1,0 +1,4 @@
+namespace MinoTia.EVS.CTSEventing
+{
+    public enum OperationType { create, update }
+}
