@@ -1010,8 +1010,9 @@ namespace MinoTia.EVS.CTSService
 
         private bool ImportCSfromXSL() {
             using ( new FunctionTracer( MethodBase.GetCurrentMethod() ) ) {
-                
-            return false;
+            byte[] buffer = File.ReadAllBytes(tempFolderName + Path.DirectorySeparatorChar + xlsCS);
+            this.DeleteFolder(tempFolderName);
+            return this.ImportCSfromXSLSimple(buffer).Tables["MESSAGE"].Select("LOG_TYPE='FATAL ERROR'").Length == 0;
                 } }
         public bool ImportCSfromXSL(FileStream xslCSFile)
         {

@@ -48,6 +48,33 @@ namespace MinoTia.EVS.CTSService.Tests
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
 
+        /// <summary>A coding scheme id (dotted digits) no earlier run has stored.</summary>
+        public static string UniqueId()
+        {
+            return "2.16.999." + (Guid.NewGuid().GetHashCode() & int.MaxValue);
+        }
+
+        /// <summary>What the service writes on its console while the call runs.</summary>
+        public static string Console<T>(Func<T> call)
+        {
+            TextWriter console = System.Console.Out;
+            StringWriter output = new StringWriter();
+            System.Console.SetOut(output);
+            try { call(); }
+            finally { System.Console.SetOut(console); }
+            return output.ToString();
+        }
+
+        /// <summary>A coding scheme workbook: the base columns, ParentConcept and a property column Color.</summary>
+        public static byte[] CodingSchemeWorkbook(string id, string name, params string[][] concepts)
+        {
+            string[][] rows = new string[concepts.Length + 1][];
+            rows[0] = new[] { "CodingSchemeID", "CodingSchemeName", "Language", "ConceptCode", "ConceptDescription", "ParentConcept", "Color" };
+            for (int i = 0; i < concepts.Length; i++)
+                rows[i + 1] = new[] { id, name, "en" }.Concat(concepts[i]).ToArray();
+            return Workbook("Coding Scheme", rows);
+        }
+
         /// <summary>An .xls workbook with one sheet; the first row names the columns.</summary>
         public static byte[] Workbook(string sheetName, params string[][] rows)
         {
