@@ -1037,9 +1037,9 @@ namespace MinoTia.EVS.CTSService
 
         private bool ImportVSfromXLS() {
             using ( new FunctionTracer( MethodBase.GetCurrentMethod() ) ) {
-                
-
-            return false; } }
+            byte[] buffer = File.ReadAllBytes(tempFolderName + Path.DirectorySeparatorChar + xlsVS);
+            this.DeleteFolder(tempFolderName);
+            return this.ImportVSfromXLSSimple(buffer).Tables["MESSAGE"].Select("LOG_TYPE='FATAL ERROR'").Length == 0; } }
 
         public bool ImportVSfromXSLStream(Stream xslVSFile, int size)
         {
