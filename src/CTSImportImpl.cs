@@ -107,7 +107,6 @@ namespace MinoTia.EVS.CTSService
             using ( new FunctionTracer( MethodBase.GetCurrentMethod() ) ) {
                 
 
-            SqlConnection conn = new SqlConnection(sqlClientDBConnectionString);
             Console.WriteLine("Start: " + DateTime.Now.ToString());
             DataRow row;
             if (buffer == null)
@@ -275,6 +274,17 @@ namespace MinoTia.EVS.CTSService
                 return ds;
             }
 
+
+            return this.InsertCodingSchemes(tableCS);
+        } }
+
+        // Stores the rows of tableCS (CodingSchemeID, CodingSchemeName, Language, ConceptCode, ConceptDescription,
+        // ParentConcept, Rel: and property columns) through dbo.CSTemp and EXEC_INSERT_CS_SCRIPT, and notifies.
+        private DataSet InsertCodingSchemes(DataTable tableCS)
+        {
+            using ( new FunctionTracer( MethodBase.GetCurrentMethod() ) ) {
+            SqlConnection conn = new SqlConnection(sqlClientDBConnectionString);
+            DataRow row;
 
             //generating table definition for temporary table in database
             string dropStatement = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[CSTemp]') AND type in (N'U'))\nDROP TABLE [dbo].[CSTemp] \n";
@@ -935,7 +945,94 @@ namespace MinoTia.EVS.CTSService
         public DataSet ImportRRFFiles(bool fromRel)
         {
             using ( new FunctionTracer( MethodBase.GetCurrentMethod() ) ) {
-            return null; } }
+            String folder = tempFolderName + Path.DirectorySeparatorChar;
+            //RRF fields are separated by |: a source's OID from the map (SAB|OID), its language from MRSAB (RSAB, LAT)
+            Dictionary<String, String> oids = new Dictionary<String, String>();
+            foreach (String line in File.ReadAllLines(textFilesFolderName + Path.DirectorySeparatorChar + flatFileUMLS_SAB_ISO_Map))
+            {
+                String[] fields = line.Split('|');
+                if (fields.Length > 1)
+                    oids[fields[0].Trim()] = fields[1].Trim();
+            }
+            Dictionary<String, String> languages = new Dictionary<String, String>();
+            foreach (String line in File.ReadAllLines(folder + flatFileMRSAB))
+            {
+                String[] fields = line.Split('|');
+                if (fields.Length > 19)
+                    languages[fields[3]] = fields[19];
+            }
+
+            List<String> sabs = new List<String>();
+            int i = 1;
+            foreach (String line in File.ReadAllLines(folder + flatFileCodingSchemeName))
+            {
+                String sab = line.Trim();
+                if (sab == String.Empty)
+                    continue;
+                if (!languages.ContainsKey(sab) || !oids.ContainsKey(sab))
+                    ds.Tables["MESSAGE"].Rows.Add(new object[]{
+                        i++,
+                        "FATAL ERROR",
+                        "Read files",
+                        "Files",
+                        "Source " + sab + " is missing from " + (languages.ContainsKey(sab) ? flatFileUMLS_SAB_ISO_Map : flatFileMRSAB) + "!"
+                    });
+                sabs.Add(sab);
+            }
+            if (ds.Tables["MESSAGE"].Rows.Count > 0)
+            {
+                this.DeleteFolder(tempFolderName);
+                return ds;
+            }
+
+            //MRCONSO atoms (ISPREF, AUI, SAB, CODE, STR): a code's description is the STR of its preferred atom, else of its first
+            Dictionary<String, String[]> atoms = new Dictionary<String, String[]>();
+            Dictionary<String, String[]> concepts = new Dictionary<String, String[]>();
+            List<String> preferred = new List<String>();
+            foreach (String line in File.ReadAllLines(folder + flatFileMRCONSO))
+            {
+                String[] fields = line.Split('|');
+                if (fields.Length < 15 || !sabs.Contains(fields[11]))
+                    continue;
+                String key = fields[11] + "|" + fields[13];
+                atoms[fields[7]] = new String[] { fields[11], fields[13] };
+                if (!concepts.ContainsKey(key) || (fields[6] == "Y" && !preferred.Contains(key)))
+                    concepts[key] = new String[] { fields[11], fields[13], fields[14] };
+                if (fields[6] == "Y")
+                    preferred.Add(key);
+            }
+
+            //parents: MRREL rows of REL PAR, where AUI2 is the parent of AUI1; else MRHIER, where PAUI is the parent of AUI
+            Dictionary<String, List<String>> parents = new Dictionary<String, List<String>>();
+            foreach (String line in File.ReadAllLines(folder + (fromRel ? flatFileMRREL : flatFileMRHIER)))
+            {
+                String[] fields = line.Split('|');
+                if (fields.Length < (fromRel ? 6 : 4) || (fromRel && fields[3] != "PAR"))
+                    continue;
+                String[] child, parent;
+                if (!atoms.TryGetValue(fields[1], out child) || !atoms.TryGetValue(fields[fromRel ? 5 : 3], out parent) || child[0] != parent[0])
+                    continue;
+                String key = child[0] + "|" + child[1];
+                if (!parents.ContainsKey(key))
+                    parents[key] = new List<String>();
+                if (!parents[key].Contains(parent[1]))
+                    parents[key].Add(parent[1]);
+            }
+
+            DataTable tableCS = new DataTable();
+            foreach (String column in new String[] { "CodingSchemeID", "CodingSchemeName", "Language", "ConceptCode", "ConceptDescription", "ParentConcept" })
+                tableCS.Columns.Add(column);
+            foreach (KeyValuePair<String, String[]> concept in concepts)
+            {
+                List<String> conceptParents;
+                if (!parents.TryGetValue(concept.Key, out conceptParents))
+                    conceptParents = new List<String> { null };
+                foreach (String parent in conceptParents)
+                    tableCS.Rows.Add(oids[concept.Value[0]], concept.Value[0], languages[concept.Value[0]], concept.Value[1], concept.Value[2], parent);
+            }
+            tableCS.AcceptChanges();
+            return this.InsertCodingSchemes(tableCS);
+            } }
         public DataSet ImportRRFFiles(byte[] flatfileCodingScheme, byte[] flatFileMRSABFile, byte[] flatFileMRCONSOFile, byte[] flatFileMRDOCFile, byte[] flatFileMRRELFile, byte[] flatFileMRHIERFile, byte[] flatFileUMLS_SAB_ISO_MapFile)
         {
             using ( new FunctionTracer( MethodBase.GetCurrentMethod() ) ) {
@@ -965,7 +1062,7 @@ namespace MinoTia.EVS.CTSService
                     });
             }
 
-            if (flatFileMRCONSOFile == null || flatFileMRDOCFile == null || flatFileMRHIERFile == null)
+            if (flatFileMRCONSOFile == null || flatFileMRDOCFile == null || flatFileMRSABFile == null)
             {
                 ds.Tables["MESSAGE"].Rows.Add(new object[]{
                         i++,
