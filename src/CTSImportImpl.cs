@@ -948,14 +948,14 @@ namespace MinoTia.EVS.CTSService
             String folder = tempFolderName + Path.DirectorySeparatorChar;
             //RRF fields are separated by |: a source's OID from the map (SAB|OID), its language from MRSAB (RSAB, LAT)
             Dictionary<String, String> oids = new Dictionary<String, String>();
-            foreach (String line in File.ReadAllLines(textFilesFolderName + Path.DirectorySeparatorChar + flatFileUMLS_SAB_ISO_Map))
+            foreach (String line in File.ReadLines(textFilesFolderName + Path.DirectorySeparatorChar + flatFileUMLS_SAB_ISO_Map))
             {
                 String[] fields = line.Split('|');
                 if (fields.Length > 1)
                     oids[fields[0].Trim()] = fields[1].Trim();
             }
             Dictionary<String, String> languages = new Dictionary<String, String>();
-            foreach (String line in File.ReadAllLines(folder + flatFileMRSAB))
+            foreach (String line in File.ReadLines(folder + flatFileMRSAB))
             {
                 String[] fields = line.Split('|');
                 if (fields.Length > 19)
@@ -964,7 +964,7 @@ namespace MinoTia.EVS.CTSService
 
             List<String> sabs = new List<String>();
             int i = 1;
-            foreach (String line in File.ReadAllLines(folder + flatFileCodingSchemeName))
+            foreach (String line in File.ReadLines(folder + flatFileCodingSchemeName))
             {
                 String sab = line.Trim();
                 if (sab == String.Empty)
@@ -988,8 +988,8 @@ namespace MinoTia.EVS.CTSService
             //MRCONSO atoms (ISPREF, AUI, SAB, CODE, STR): a code's description is the STR of its preferred atom, else of its first
             Dictionary<String, String[]> atoms = new Dictionary<String, String[]>();
             Dictionary<String, String[]> concepts = new Dictionary<String, String[]>();
-            List<String> preferred = new List<String>();
-            foreach (String line in File.ReadAllLines(folder + flatFileMRCONSO))
+            HashSet<String> preferred = new HashSet<String>();
+            foreach (String line in File.ReadLines(folder + flatFileMRCONSO))
             {
                 String[] fields = line.Split('|');
                 if (fields.Length < 15 || !sabs.Contains(fields[11]))
@@ -1004,7 +1004,7 @@ namespace MinoTia.EVS.CTSService
 
             //parents: MRREL rows of REL PAR, where AUI2 is the parent of AUI1; else MRHIER, where PAUI is the parent of AUI
             Dictionary<String, List<String>> parents = new Dictionary<String, List<String>>();
-            foreach (String line in File.ReadAllLines(folder + (fromRel ? flatFileMRREL : flatFileMRHIER)))
+            foreach (String line in File.ReadLines(folder + (fromRel ? flatFileMRREL : flatFileMRHIER)))
             {
                 String[] fields = line.Split('|');
                 if (fields.Length < (fromRel ? 6 : 4) || (fromRel && fields[3] != "PAR"))

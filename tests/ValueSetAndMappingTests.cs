@@ -19,20 +19,23 @@ namespace MinoTia.EVS.CTSService.Tests
             this.service = service;
         }
 
-        /// <summary>Stores a scheme whose concept A has the subtypes B and D, and B the subtype C.</summary>
+        /// <summary>A scheme whose concept A has the subtypes B and D, and B the subtype C.</summary>
+        private static byte[] SchemeFile(string id, string name)
+        {
+            return CodingSchemeWorkbook(id, name, new[] { "A", "Animal" }, new[] { "B", "Bird", "A" }, new[] { "C", "Crow", "B" }, new[] { "D", "Dog", "A" });
+        }
+
         private string StoredScheme(string id)
         {
             string name = Unique("CS");
-            DataSet answer = service.Client.ImportCSfromXSLSimple(CodingSchemeWorkbook(id, name,
-                new[] { "A", "Animal" }, new[] { "B", "Bird", "A" }, new[] { "C", "Crow", "B" }, new[] { "D", "Dog", "A" }));
-            Assert.Empty(Messages(answer, "FATAL ERROR"));
+            Assert.Empty(Messages(service.Client.ImportCSfromXSLSimple(SchemeFile(id, name)), "FATAL ERROR"));
             return name;
         }
 
         [Fact]
         public void ImportVSfromXLSSimpleStoresTheValueSetAndNotifies()
         {
-            string scheme = StoredScheme(UniqueId()), valueSet = Unique("VS");
+            string id = UniqueId(), scheme = StoredScheme(id), valueSet = Unique("VS");
             byte[] file = Workbook("ValueSet", valueSetColumns, new[] { "Animals", "ctx", valueSet, "Some animals", scheme, null, "B" });
             DataSet answer = null;
 
@@ -40,6 +43,9 @@ namespace MinoTia.EVS.CTSService.Tests
             Assert.Empty(Messages(answer, "FATAL ERROR"));
             Assert.Equal(new[] { "Some animals|Animals|ctx" }, Query("SELECT valuesetname, vocabularydomainname, appliesincontext FROM dbo.valueset WHERE valuesetid = @p0", valueSet));
             Assert.Equal(new[] { scheme + "|B" }, Query("SELECT codingschemename, referencesconceptcode FROM dbo.valuesetentry WHERE valuesetid = @p0", valueSet));
+
+            // a value set over a scheme that is imported again is updated too
+            Assert.Contains("Notification: value set " + valueSet + " update", Console(() => service.Client.ImportCSfromXSLSimple(SchemeFile(id, scheme))));
         }
 
         [Fact]
