@@ -45,12 +45,13 @@ DECLARE
     n int := 0;
     k int;
 BEGIN
-    EXECUTE 'CREATE TEMP TABLE cs_rows ON COMMIT DROP AS SELECT row_number() OVER () + 1 AS rn, to_jsonb(t) AS j FROM dbo.cstemp t';
-    DELETE FROM cs_rows WHERE NOT EXISTS (SELECT 1 FROM jsonb_each_text(j) e WHERE trim(e.value) <> '');
-    ALTER TABLE cs_rows ADD id text, ADD scheme text, ADD language text, ADD code text, ADD description text;
-    UPDATE cs_rows SET id = nullif(trim(j->>'codingschemeid'), ''), scheme = nullif(trim(j->>'codingschemename'), ''),
-        language = nullif(trim(j->>'language'), ''), code = nullif(trim(j->>'conceptcode'), ''),
-        description = nullif(trim(j->>'conceptdescription'), '');
+    -- the columns of CSTemp differ from file to file: each row as JSON, rn its row in the sheet
+    EXECUTE 'CREATE TEMP TABLE cs_file ON COMMIT DROP AS SELECT row_number() OVER () + 1 AS rn, to_jsonb(t) AS j FROM dbo.cstemp t';
+    CREATE TEMP TABLE cs_rows ON COMMIT DROP AS
+        SELECT f.rn, f.j, nullif(trim(f.j->>'codingschemeid'), '') AS id, nullif(trim(f.j->>'codingschemename'), '') AS scheme,
+            nullif(trim(f.j->>'language'), '') AS language, nullif(trim(f.j->>'conceptcode'), '') AS code,
+            nullif(trim(f.j->>'conceptdescription'), '') AS description
+        FROM cs_file f WHERE EXISTS (SELECT 1 FROM jsonb_each_text(f.j) e WHERE trim(e.value) <> '');
 
     RETURN QUERY SELECT (row_number() OVER ())::int, 'FATAL ERROR', 'Insert Check', 'Coding Scheme', x.message FROM (
         SELECT 'Row ' || r.rn || ': CodingSchemeName and ConceptCode are required'
