@@ -50,11 +50,10 @@ namespace System.Data.OleDb
         {
             DataTable table = new DataTable("Tables");
             table.Columns.Add("TABLE_NAME");
-            table.Columns.Add("TABLE_TYPE");
             for (int i = 0; i < Workbook.NumberOfSheets; i++)
             {
                 string name = Workbook.GetSheetName(i) + "$";
-                table.Rows.Add(name.Contains(" ") ? "'" + name + "'" : name, "TABLE");
+                table.Rows.Add(name.Contains(" ") ? "'" + name + "'" : name);
             }
             return table;
         }
