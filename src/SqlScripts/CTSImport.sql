@@ -60,7 +60,7 @@ BEGIN
         SELECT 'CodingSchemeID ' || r.id || ' stands under several names: ' || string_agg(DISTINCT r.scheme, ', ')
             FROM cs_rows r WHERE r.id IS NOT NULL GROUP BY r.id HAVING count(DISTINCT r.scheme) > 1
         UNION ALL
-        SELECT 'Row ' || r.rn || ': ' || trim(e.value) || ' in column ' || e.key || ' is no concept of coding scheme ' || r.scheme
+        SELECT format('Row %s: %s in column %s is no concept of coding scheme %s', r.rn, trim(e.value), e.key, r.scheme)
             FROM cs_rows r, jsonb_each_text(r.j) e
             WHERE e.key LIKE 'rel:%' AND trim(e.value) <> ''
               AND NOT EXISTS (SELECT 1 FROM cs_rows o WHERE o.scheme = r.scheme AND o.code = trim(e.value))
@@ -122,17 +122,17 @@ BEGIN
     RETURN QUERY SELECT (row_number() OVER ())::int, 'FATAL ERROR', 'Insert Check', 'Value Set', x.message FROM (
         SELECT 'Entry ' || r.rn || ': valueSetId and valueSetName are required' FROM vs_rows r WHERE r.id IS NULL OR r.name IS NULL
         UNION ALL
-        SELECT 'Entry ' || r.rn || ' of value set ' || r.id || ': codingSchemeName or IncludeValueSet is required'
+        SELECT format('Entry %s of value set %s: codingSchemeName or IncludeValueSet is required', r.rn, r.id)
             FROM vs_rows r WHERE r.scheme IS NULL AND r.included IS NULL
         UNION ALL
-        SELECT 'Coding scheme ' || r.scheme || ' of value set ' || r.id || ' is not stored'
+        SELECT format('Coding scheme %s of value set %s is not stored', r.scheme, r.id)
             FROM vs_rows r WHERE r.scheme IS NOT NULL AND NOT EXISTS (SELECT 1 FROM codingScheme c WHERE c.codingSchemeName = r.scheme)
         UNION ALL
-        SELECT r.code || ' of value set ' || r.id || ' is no concept of coding scheme ' || r.scheme
+        SELECT format('%s of value set %s is no concept of coding scheme %s', r.code, r.id, r.scheme)
             FROM vs_rows r WHERE r.code IS NOT NULL AND EXISTS (SELECT 1 FROM codingScheme c WHERE c.codingSchemeName = r.scheme)
               AND NOT EXISTS (SELECT 1 FROM concept c WHERE c.codingSchemeName = r.scheme AND c.conceptCode = r.code)
         UNION ALL
-        SELECT 'Value set ' || r.included || ' included by ' || r.id || ' is neither stored nor in the file'
+        SELECT format('Value set %s included by %s is neither stored nor in the file', r.included, r.id)
             FROM vs_rows r WHERE r.included IS NOT NULL AND NOT EXISTS (SELECT 1 FROM valueSet v WHERE v.valueSetId = r.included)
               AND NOT EXISTS (SELECT 1 FROM vs_rows o WHERE o.id = r.included)) x(message);
     IF FOUND THEN
