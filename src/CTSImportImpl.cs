@@ -137,7 +137,7 @@ namespace MinoTia.EVS.CTSService
                 string tableName = "";
                 foreach (DataRow dr in dt.Rows)
                 {
-                    if (((string)dr["TABLE_NAME"]).Replace(" ", "") == "'CodingScheme$'")
+                    if (((string)dr["TABLE_NAME"]).Replace(" ", "") == "'CodingScheme$'" || ((string)dr["TABLE_NAME"]).Replace(" ", "") == "CodingScheme$")
                         tableName = (string)dr["TABLE_NAME"];
                     else
                         if ((string)dr["TABLE_NAME"] == "CodingScheme")
@@ -1223,21 +1223,26 @@ namespace MinoTia.EVS.CTSService
             FileStream fileTemporary = File.Open(strDestination, FileMode.Create);
             FileInfo fileInf = new FileInfo(fileTemporary.Name);
 
+            //bytes read so far and by the last read: a network stream cannot seek and may hand out fewer bytes than asked
+            int position = 0, numRead = -1;
+
             //check if the lengt of the file
-            while (!((fileSourceSize - fileSource.Position) < bufferSize))
+            while (!((fileSourceSize - position) < bufferSize) && numRead != 0)
             {
                 //reading data from the specific file
-                fileSource.Read(byteReader, 0, bufferSize);
+                numRead = fileSource.Read(byteReader, 0, bufferSize);
+                position += numRead;
 
                 //writing data in the file
-                fileTemporary.Write(byteReader, 0, bufferSize);
+                fileTemporary.Write(byteReader, 0, numRead);
             }
 
-            if ((fileSource.Position < fileSourceSize))
+            while ((position < fileSourceSize) && numRead != 0)
             {
-                bufferSize = int.Parse(fileSource.Length.ToString()) - int.Parse(fileSource.Position.ToString());
-                fileSource.Read(byteReader, 0, bufferSize);
-                fileTemporary.Write(byteReader, 0, bufferSize);
+                bufferSize = fileSourceSize - position;
+                numRead = fileSource.Read(byteReader, 0, bufferSize);
+                position += numRead;
+                fileTemporary.Write(byteReader, 0, numRead);
             }
             fileTemporary.Flush();
             fileSource.Flush();

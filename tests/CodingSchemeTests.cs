@@ -42,6 +42,10 @@ namespace MinoTia.EVS.CTSService.Tests
             Assert.Equal(new[] { "B|color|blue" }, Query("SELECT conceptcode, propertyname, propertyvalue FROM dbo.conceptproperty WHERE codingschemename = @p0", name));
 
             Assert.Contains("Notification: code system " + id + " update", Console(() => service.Client.ImportCSfromXSLSimple(file)));
+
+            // a sheet named without the space is listed unquoted, as CodingScheme$
+            Assert.Empty(Messages(service.Client.ImportCSfromXSLSimple(Workbook("CodingScheme",
+                new[] { "CodingSchemeID", "CodingSchemeName", "Language", "ConceptCode", "ConceptDescription" }, new[] { id, name, "en", "A", "Animal" })), "FATAL ERROR"));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
@@ -56,6 +57,18 @@ namespace MinoTia.EVS.CTSService.Tests
 
             Assert.True(service.Client.ImportVSfromXSL(file, new List<string> { valueSet }));
             Assert.Equal(new[] { "1|B", "2|C", "3|D" }, Query("SELECT rowid, conceptcode FROM dbo.valuesetexpansion WHERE valuesetid = @p0 ORDER BY rowid", valueSet));
+
+            // the class call copies a stream that cannot seek and hands out fewer bytes than asked, as a network stream does
+            Assert.True(new CTSImportImpl().ImportVSfromXSLStream(new NetworkLikeStream(file), file.Length));
+        }
+
+        private class NetworkLikeStream : MemoryStream
+        {
+            public NetworkLikeStream(byte[] bytes) : base(bytes) { }
+            public override bool CanSeek { get { return false; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+            public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 1000)); }
         }
 
         [Fact]
