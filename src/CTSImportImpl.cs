@@ -24,6 +24,8 @@ namespace MinoTia.EVS.CTSService
         private static string[][] p = new string[2][] { new string[] { "fromcodesystem", "tocodesystem" },
                                    new string[] { "fromconceptcode", "toconceptcode" } };
         private static string applicationFolderName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        private static object temporaryFolderLock = new object();
+        private static object codingSchemeTempTableLock = new object();
         private string _mappingTempTable;
         public string MappingTempTable { get {
             using ( new FunctionTracer( MethodBase.GetCurrentMethod() ) ) {
@@ -126,11 +128,12 @@ namespace MinoTia.EVS.CTSService
             Console.WriteLine("File has been copied on server: " + DateTime.Now.ToString());
 
             DataTable tableCS;
+            OleDbConnection codSchemeConnection1 = null;
             try
             {
                 String fullPathFile = tempFolderName + Path.DirectorySeparatorChar + xlsSimpleCS;
                 String cnection = this.oleDbConnectionString.Replace("file_path", fullPathFile);
-                OleDbConnection codSchemeConnection1 = new OleDbConnection(cnection);
+                codSchemeConnection1 = new OleDbConnection(cnection);
                 codSchemeConnection1.Open();
                 DataTable dt = codSchemeConnection1.GetOleDbSchemaTable(System.Data.OleDb.OleDbSchemaGuid.Tables, null);
 
@@ -156,6 +159,8 @@ namespace MinoTia.EVS.CTSService
             catch (OleDbException)
             {
 
+                if (codSchemeConnection1 != null)
+                    codSchemeConnection1.Close();
                 this.DeleteFolder(tempFolderName);
                 row = ds.Tables["MESSAGE"].NewRow();
                 row["PK_LOG"] = 1;
@@ -169,7 +174,9 @@ namespace MinoTia.EVS.CTSService
             catch
             {
 
-
+                if (codSchemeConnection1 != null)
+                    codSchemeConnection1.Close();
+                this.DeleteFolder(tempFolderName);
                 row = ds.Tables["MESSAGE"].NewRow();
                 row["PK_LOG"] = 1;
                 row["LOG_TYPE"] = "FATAL ERROR";
@@ -283,6 +290,8 @@ namespace MinoTia.EVS.CTSService
         private DataSet InsertCodingSchemes(DataTable tableCS)
         {
             using ( new FunctionTracer( MethodBase.GetCurrentMethod() ) ) {
+            //all imports share dbo.CSTemp: one at a time makes, fills and reads it
+            lock (codingSchemeTempTableLock) {
             SqlConnection conn = new SqlConnection(sqlClientDBConnectionString);
             DataRow row;
 
@@ -352,6 +361,8 @@ namespace MinoTia.EVS.CTSService
             }
             catch (Exception e)
             {
+                conn.Close();
+                this.DeleteFolder(tempFolderName);
                 row = ds.Tables["MESSAGE"].NewRow();
                 row["PK_LOG"] = 1;
                 row["LOG_TYPE"] = "FATAL ERROR";
@@ -375,6 +386,8 @@ namespace MinoTia.EVS.CTSService
             }
             catch (Exception e)
             {
+                conn.Close();
+                this.DeleteFolder(tempFolderName);
                 row = ds.Tables["MESSAGE"].NewRow();
                 row["PK_LOG"] = 1;
                 row["LOG_TYPE"] = "FATAL ERROR";
@@ -408,7 +421,7 @@ namespace MinoTia.EVS.CTSService
             this.DeleteFolder(tempFolderName);
             Console.WriteLine("End : " + DateTime.Now.ToString());
             return ds;
-        } }
+        } } }
 
         public DataSet ImportVSfromXLSSimple(byte[] buffer)
         {
@@ -434,11 +447,12 @@ namespace MinoTia.EVS.CTSService
             Console.WriteLine("File has been copied on server");
 
             DataTable tableVS;
+            OleDbConnection codSchemeConnection = null;
             try
             {
                 String fullPathFile = tempFolderName + Path.DirectorySeparatorChar + xlsSimpleVS;
                 string cnection = this.oleDbConnectionString.Replace("file_path", fullPathFile);
-                OleDbConnection codSchemeConnection = new OleDbConnection(cnection);
+                codSchemeConnection = new OleDbConnection(cnection);
                 codSchemeConnection.Open();
 
                 DataTable dt1 = codSchemeConnection.GetOleDbSchemaTable(System.Data.OleDb.OleDbSchemaGuid.Tables, null);
@@ -463,6 +477,8 @@ namespace MinoTia.EVS.CTSService
             }
             catch (OleDbException)
             {
+                if (codSchemeConnection != null)
+                    codSchemeConnection.Close();
                 this.DeleteFolder(tempFolderName);
                 row = ds.Tables["MESSAGE"].NewRow();
                 row["PK_LOG"] = 1;
@@ -483,6 +499,8 @@ namespace MinoTia.EVS.CTSService
                 row["FILE"] = "Excel File";
                 row["LOG_MESSAGE"] = "An error has been encounter while execution!";
                 ds.Tables["MESSAGE"].Rows.Add(row);
+                if (codSchemeConnection != null)
+                    codSchemeConnection.Close();
                 this.DeleteFolder(tempFolderName);
                 return ds;
             }
@@ -715,6 +733,8 @@ namespace MinoTia.EVS.CTSService
             long total = 0;
             Console.Write("downloading   __________________________________   ");
             char[] processChar = new char[3] { '\\', '|', '/' };
+            try
+            {
             while ((numRead = inMapping.Read(buffer, 0, 256)) != 0)
             {
                 target.Write(buffer, 0, numRead);
@@ -724,17 +744,25 @@ namespace MinoTia.EVS.CTSService
                     Console.Write("\b" + processChar[((int)total / 256) % 3]);
                 }
             }
+            }
+            catch
+            {
+                target.Close();
+                this.DeleteFolder(tempFolderName);
+                throw;
+            }
             Console.WriteLine();
             target.Flush();
             target.Close();
             Console.WriteLine("File has been copied on server");
 
             DataTable tableCM;
+            OleDbConnection codSchemeConnection = null;
             try
             {
                 String fullPathFile = tempFolderName + Path.DirectorySeparatorChar + xlsSimpleCM;
                 String cnection = this.oleDbConnectionString.Replace("file_path", fullPathFile);
-                OleDbConnection codSchemeConnection = new OleDbConnection(cnection);
+                codSchemeConnection = new OleDbConnection(cnection);
                 codSchemeConnection.Open();
 
                 OleDbCommand cmdCSExcel = new OleDbCommand("SELECT * FROM [Sheet1$]", codSchemeConnection);
@@ -755,6 +783,8 @@ namespace MinoTia.EVS.CTSService
             }
             catch (OleDbException)
             {
+                if (codSchemeConnection != null)
+                    codSchemeConnection.Close();
                 this.DeleteFolder(tempFolderName);
                 row = ds.Tables["MESSAGE"].NewRow();
                 row["PK_LOG"] = 1;
@@ -775,6 +805,8 @@ namespace MinoTia.EVS.CTSService
                 row["FILE"] = "Excel File";
                 row["LOG_MESSAGE"] = "An error has been encounter while execution!";
                 ds.Tables["MESSAGE"].Rows.Add(row);
+                if (codSchemeConnection != null)
+                    codSchemeConnection.Close();
                 this.DeleteFolder(tempFolderName);
                 return ds;
             }
@@ -1310,10 +1342,12 @@ namespace MinoTia.EVS.CTSService
                 Directory.CreateDirectory(applicationFolderName + Path.DirectorySeparatorChar + temporaryFolderName);            
             this.tempFolderName = applicationFolderName + Path.DirectorySeparatorChar + temporaryFolderName + Path.DirectorySeparatorChar + "Temp";
             int _counter = 1;
+            //per-call instances run side by side: one at a time picks a free counter and takes its folder
+            lock (temporaryFolderLock) {
             while (Directory.Exists(tempFolderName + _counter.ToString())) {
                 _counter++;
             }
-            return this.tempFolderName = Directory.CreateDirectory(tempFolderName + _counter.ToString()).FullName; } }
+            return this.tempFolderName = Directory.CreateDirectory(tempFolderName + _counter.ToString()).FullName; } } }
 
         private string GetConnectionString()
         {
