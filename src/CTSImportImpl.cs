@@ -1210,6 +1210,8 @@ namespace MinoTia.EVS.CTSService
                     }
                 }
             }
+            else
+                return false;
             return true; } }
 
         private bool CheckCSsExist(List<String> listCodingScheme)

@@ -57,6 +57,7 @@ namespace MinoTia.EVS.CTSService.Tests
 
             Assert.True(service.Client.ImportVSfromXSL(file, new List<string> { valueSet }));
             Assert.Equal(new[] { "1|B", "2|C", "3|D" }, Query("SELECT rowid, conceptcode FROM dbo.valuesetexpansion WHERE valuesetid = @p0 ORDER BY rowid", valueSet));
+            Assert.False(service.Client.ImportVSfromXSL(Workbook("ValueSet", valueSetColumns, new[] { "Animals", "ctx", Unique("VS"), "None", "NoSuchScheme", null, "A" }), new List<string>()));
 
             // the class call copies a stream that cannot seek and hands out fewer bytes than asked, as a network stream does
             Assert.True(new CTSImportImpl().ImportVSfromXSLStream(new NetworkLikeStream(file), file.Length));
