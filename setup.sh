@@ -12,7 +12,12 @@ if [ -n "$missing" ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q $missing
 fi
 
-pg_ctlcluster 15 main status >/dev/null || pg_ctlcluster 15 main start
+# The server may be down, with the pid files of one that went down with the machine, or still starting: start it if none runs, and wait until it answers.
+if ! pg_isready -q; then
+    pgrep -x -r R,S,D postgres >/dev/null || rm -f /var/run/postgresql/.s.PGSQL.5432.lock
+    pg_ctlcluster 15 main start || true
+    for _ in $(seq 30); do pg_isready -q && break; sleep 1; done
+fi
 
 as_postgres() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -qtAc "$1"; }
 [ "$(as_postgres "SELECT 1 FROM pg_roles WHERE rolname = 'cts'")" = 1 ] || as_postgres "CREATE ROLE cts LOGIN PASSWORD 'cts'"
