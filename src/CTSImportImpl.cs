@@ -21,7 +21,7 @@ namespace MinoTia.EVS.CTSService
     {
         private static string[] columns = new string[] { "mapname", "description", "fromcodesystem", "tocodesystem", "fromcodesystemversion", "tocodesystemversion",
                 "fromconceptcode", "toconceptcode", "quality", "status" };
-        private static string[][] p = new string[2][] { new string[] { "fromcodesystem", "tocodesystem" },
+        private static string[][] mappingColumnPairs = new string[2][] { new string[] { "fromcodesystem", "tocodesystem" },
                                    new string[] { "fromconceptcode", "toconceptcode" } };
         private static string applicationFolderName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         private static object temporaryFolderLock = new object();
@@ -814,9 +814,9 @@ namespace MinoTia.EVS.CTSService
             Dictionary<string, Boolean> columnTypes = new Dictionary<string, bool>();
 
 
-            foreach (string[] minG in p)
+            foreach (string[] columnPair in mappingColumnPairs)
             {
-                foreach (string column in minG)
+                foreach (string column in columnPair)
                 {
                     columnTypes.Add(column, true);
                 }
@@ -836,7 +836,7 @@ namespace MinoTia.EVS.CTSService
             }
 
 
-            Boolean f = true;
+            Boolean noPairColumnPresent = true;
             int k = 1;
             if (!columnTypes["mapname"])
             {
@@ -849,54 +849,54 @@ namespace MinoTia.EVS.CTSService
                 ds.Tables["MESSAGE"].Rows.Add(row);
             }
 
-            foreach (string[] minG in p)
+            foreach (string[] columnPair in mappingColumnPairs)
             {
-                int mc = 0;
-                foreach (string column in minG)
+                int presentColumnCount = 0;
+                foreach (string column in columnPair)
                 {
                     if (columnTypes[column])
-                        mc++;
+                        presentColumnCount++;
                 }
-                if (mc > 0 && (mc != minG.Length) && !columnTypes["status"])
+                if (presentColumnCount > 0 && (presentColumnCount != columnPair.Length) && !columnTypes["status"])
                 {
                     row = ds.Tables["MESSAGE"].NewRow();
                     row["PK_LOG"] = k++;
                     row["LOG_TYPE"] = "FATAL ERROR";
                     row["OPERATION"] = "Primary Check";
                     row["FILE"] = "Excel File";
-                    StringBuilder mesaj = new StringBuilder("The Excel file must contain columns: (");
-                    foreach (string column in minG)
+                    StringBuilder message = new StringBuilder("The Excel file must contain columns: (");
+                    foreach (string column in columnPair)
                     {
-                        mesaj.Append(column + "  ");
+                        message.Append(column + "  ");
                     }
-                    mesaj.Append(")");
-                    row["LOG_MESSAGE"] = mesaj.ToString();
+                    message.Append(")");
+                    row["LOG_MESSAGE"] = message.ToString();
                     ds.Tables["MESSAGE"].Rows.Add(row);
                 }
-                if (mc > 0)
+                if (presentColumnCount > 0)
                 {
-                    f = false;
+                    noPairColumnPresent = false;
                 }
             }
-            if (f && !(columnTypes["status"]))
+            if (noPairColumnPresent && !(columnTypes["status"]))
             {
                 row = ds.Tables["MESSAGE"].NewRow();
                 row["PK_LOG"] = k++;
                 row["LOG_TYPE"] = "FATAL ERROR";
                 row["OPERATION"] = "Primary Check";
                 row["FILE"] = "Excel File";
-                StringBuilder mesaj = new StringBuilder("The Excel file must contain at least : (");
-                foreach (string column in p[0])
+                StringBuilder message = new StringBuilder("The Excel file must contain at least : (");
+                foreach (string column in mappingColumnPairs[0])
                 {
-                    mesaj.Append(column + "    ");
+                    message.Append(column + "    ");
                 }
-                mesaj.Append(") or (");
-                foreach (string column in p[1])
+                message.Append(") or (");
+                foreach (string column in mappingColumnPairs[1])
                 {
-                    mesaj.Append(column + "    ");
+                    message.Append(column + "    ");
                 }
-                mesaj.Append(" )");
-                row["LOG_MESSAGE"] = mesaj.ToString();
+                message.Append(" )");
+                row["LOG_MESSAGE"] = message.ToString();
                 ds.Tables["MESSAGE"].Rows.Add(row);
             }
 
