@@ -128,14 +128,14 @@ namespace MinoTia.EVS.CTSService
             Console.WriteLine("File has been copied on server: " + DateTime.Now.ToString());
 
             DataTable tableCS;
-            OleDbConnection codSchemeConnection1 = null;
+            OleDbConnection excelConnection = null;
             try
             {
                 String fullPathFile = tempFolderName + Path.DirectorySeparatorChar + xlsSimpleCS;
-                String cnection = this.oleDbConnectionString.Replace("file_path", fullPathFile);
-                codSchemeConnection1 = new OleDbConnection(cnection);
-                codSchemeConnection1.Open();
-                DataTable dt = codSchemeConnection1.GetOleDbSchemaTable(System.Data.OleDb.OleDbSchemaGuid.Tables, null);
+                String excelConnectionString = this.oleDbConnectionString.Replace("file_path", fullPathFile);
+                excelConnection = new OleDbConnection(excelConnectionString);
+                excelConnection.Open();
+                DataTable dt = excelConnection.GetOleDbSchemaTable(System.Data.OleDb.OleDbSchemaGuid.Tables, null);
 
                 string tableName = "";
                 foreach (DataRow dr in dt.Rows)
@@ -147,20 +147,20 @@ namespace MinoTia.EVS.CTSService
                             tableName = (string)dr["TABLE_NAME"] + "$";
                 }
 
-                OleDbCommand cmdCSExcel = new OleDbCommand("SELECT * FROM [" + tableName + "]", codSchemeConnection1);
+                OleDbCommand cmdCSExcel = new OleDbCommand("SELECT * FROM [" + tableName + "]", excelConnection);
                 OleDbDataAdapter adaptorCSExcel = new OleDbDataAdapter();
                 adaptorCSExcel.SelectCommand = cmdCSExcel;
                 tableCS = new DataTable();
 
                 adaptorCSExcel.Fill(tableCS);
-                codSchemeConnection1.Close();
+                excelConnection.Close();
                 adaptorCSExcel = null;
             }
             catch (OleDbException)
             {
 
-                if (codSchemeConnection1 != null)
-                    codSchemeConnection1.Close();
+                if (excelConnection != null)
+                    excelConnection.Close();
                 this.DeleteFolder(tempFolderName);
                 row = ds.Tables["MESSAGE"].NewRow();
                 row["PK_LOG"] = 1;
@@ -174,8 +174,8 @@ namespace MinoTia.EVS.CTSService
             catch
             {
 
-                if (codSchemeConnection1 != null)
-                    codSchemeConnection1.Close();
+                if (excelConnection != null)
+                    excelConnection.Close();
                 this.DeleteFolder(tempFolderName);
                 row = ds.Tables["MESSAGE"].NewRow();
                 row["PK_LOG"] = 1;
@@ -447,17 +447,17 @@ namespace MinoTia.EVS.CTSService
             Console.WriteLine("File has been copied on server");
 
             DataTable tableVS;
-            OleDbConnection codSchemeConnection = null;
+            OleDbConnection excelConnection = null;
             try
             {
                 String fullPathFile = tempFolderName + Path.DirectorySeparatorChar + xlsSimpleVS;
-                string cnection = this.oleDbConnectionString.Replace("file_path", fullPathFile);
-                codSchemeConnection = new OleDbConnection(cnection);
-                codSchemeConnection.Open();
+                string excelConnectionString = this.oleDbConnectionString.Replace("file_path", fullPathFile);
+                excelConnection = new OleDbConnection(excelConnectionString);
+                excelConnection.Open();
 
-                DataTable dt1 = codSchemeConnection.GetOleDbSchemaTable(System.Data.OleDb.OleDbSchemaGuid.Tables, null);
+                DataTable dt = excelConnection.GetOleDbSchemaTable(System.Data.OleDb.OleDbSchemaGuid.Tables, null);
                 string sheetName = "";
-                foreach (DataRow dr in dt1.Rows)
+                foreach (DataRow dr in dt.Rows)
                 {
                     if (((string)dr["TABLE_NAME"]).Replace(" ", "") == "'ValueSet$'" || ((string)dr["TABLE_NAME"]).Replace(" ", "") == "ValueSet$")
                         sheetName = (string)dr["TABLE_NAME"];
@@ -466,19 +466,19 @@ namespace MinoTia.EVS.CTSService
                             sheetName = (string)dr["TABLE_NAME"] + "$";
                 }
 
-                OleDbCommand cmdVSExcel = new OleDbCommand("SELECT * FROM [" + sheetName + "]", codSchemeConnection);
+                OleDbCommand cmdVSExcel = new OleDbCommand("SELECT * FROM [" + sheetName + "]", excelConnection);
                 OleDbDataAdapter adaptorVSExcel = new OleDbDataAdapter();
                 adaptorVSExcel.SelectCommand = cmdVSExcel;
                 tableVS = new DataTable();
 
                 adaptorVSExcel.Fill(tableVS);
-                codSchemeConnection.Close();
+                excelConnection.Close();
                 adaptorVSExcel = null;
             }
             catch (OleDbException)
             {
-                if (codSchemeConnection != null)
-                    codSchemeConnection.Close();
+                if (excelConnection != null)
+                    excelConnection.Close();
                 this.DeleteFolder(tempFolderName);
                 row = ds.Tables["MESSAGE"].NewRow();
                 row["PK_LOG"] = 1;
@@ -499,8 +499,8 @@ namespace MinoTia.EVS.CTSService
                 row["FILE"] = "Excel File";
                 row["LOG_MESSAGE"] = "An error has been encounter while execution!";
                 ds.Tables["MESSAGE"].Rows.Add(row);
-                if (codSchemeConnection != null)
-                    codSchemeConnection.Close();
+                if (excelConnection != null)
+                    excelConnection.Close();
                 this.DeleteFolder(tempFolderName);
                 return ds;
             }
@@ -757,34 +757,34 @@ namespace MinoTia.EVS.CTSService
             Console.WriteLine("File has been copied on server");
 
             DataTable tableCM;
-            OleDbConnection codSchemeConnection = null;
+            OleDbConnection excelConnection = null;
             try
             {
                 String fullPathFile = tempFolderName + Path.DirectorySeparatorChar + xlsSimpleCM;
-                String cnection = this.oleDbConnectionString.Replace("file_path", fullPathFile);
-                codSchemeConnection = new OleDbConnection(cnection);
-                codSchemeConnection.Open();
+                String excelConnectionString = this.oleDbConnectionString.Replace("file_path", fullPathFile);
+                excelConnection = new OleDbConnection(excelConnectionString);
+                excelConnection.Open();
 
-                OleDbCommand cmdCSExcel = new OleDbCommand("SELECT * FROM [Sheet1$]", codSchemeConnection);
+                OleDbCommand cmdCMExcel = new OleDbCommand("SELECT * FROM [Sheet1$]", excelConnection);
 
-                OleDbDataAdapter adaptorCSExcel = new OleDbDataAdapter();
-                adaptorCSExcel.SelectCommand = cmdCSExcel;
+                OleDbDataAdapter adaptorCMExcel = new OleDbDataAdapter();
+                adaptorCMExcel.SelectCommand = cmdCMExcel;
                 tableCM = new DataTable();
 
-                adaptorCSExcel.Fill(tableCM);
+                adaptorCMExcel.Fill(tableCM);
 
                 foreach (DataColumn column in tableCM.Columns)
                 {
                     column.Caption = column.Caption.Trim().ToLower();
                     column.ColumnName = column.ColumnName.Trim().ToLower();
                 }
-                codSchemeConnection.Close();
-                adaptorCSExcel = null;
+                excelConnection.Close();
+                adaptorCMExcel = null;
             }
             catch (OleDbException)
             {
-                if (codSchemeConnection != null)
-                    codSchemeConnection.Close();
+                if (excelConnection != null)
+                    excelConnection.Close();
                 this.DeleteFolder(tempFolderName);
                 row = ds.Tables["MESSAGE"].NewRow();
                 row["PK_LOG"] = 1;
@@ -805,8 +805,8 @@ namespace MinoTia.EVS.CTSService
                 row["FILE"] = "Excel File";
                 row["LOG_MESSAGE"] = "An error has been encounter while execution!";
                 ds.Tables["MESSAGE"].Rows.Add(row);
-                if (codSchemeConnection != null)
-                    codSchemeConnection.Close();
+                if (excelConnection != null)
+                    excelConnection.Close();
                 this.DeleteFolder(tempFolderName);
                 return ds;
             }
