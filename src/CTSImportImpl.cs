@@ -400,9 +400,8 @@ namespace MinoTia.EVS.CTSService
             try
             {
                 DataRow[] rows = ds.Tables["MESSAGE"].Select("LOG_TYPE='NOTIFY'");
-                foreach (DataRow current in rows)
+                foreach (DataRow dataRow in rows)
                 {
-                    DataRow dataRow = current;
                     if (((string)dataRow["FILE"]).ToLower() == "value set")
                         tryVSNotification((string)dataRow["LOG_MESSAGE"], (string)dataRow["OPERATION"]);
                     if (((string)dataRow["FILE"]).ToLower() == "coding scheme")
@@ -686,14 +685,12 @@ namespace MinoTia.EVS.CTSService
             try
             {
                 DataRow[] rows = ds.Tables["MESSAGE"].Select("LOG_TYPE='NOTIFY'");
-                foreach (DataRow current in rows)
+                foreach (DataRow dataRow in rows)
                 {
-                    DataRow dataRow = current;
                     tryVSNotification((string)dataRow["LOG_MESSAGE"], (string)dataRow["OPERATION"]);
                 }
-                foreach (DataRow current in ds.Tables["MESSAGE"].Rows)
+                foreach (DataRow dataRow in ds.Tables["MESSAGE"].Rows)
                 {
-                    DataRow dataRow = current;
                     if (((string)dataRow["LOG_TYPE"]).ToLower() == "notify")
                         dataRow.Delete();
                 }
@@ -735,13 +732,13 @@ namespace MinoTia.EVS.CTSService
             char[] processChar = new char[3] { '\\', '|', '/' };
             try
             {
-            while ((numRead = inMapping.Read(buffer, 0, 256)) != 0)
+            while ((numRead = inMapping.Read(buffer, 0, buffer.Length)) != 0)
             {
                 target.Write(buffer, 0, numRead);
                 total = total + numRead;
-                if ((total / 256) % 10 == 0)
+                if ((total / buffer.Length) % 10 == 0)
                 {
-                    Console.Write("\b" + processChar[((int)total / 256) % 3]);
+                    Console.Write("\b" + processChar[((int)total / buffer.Length) % 3]);
                 }
             }
             }
@@ -1255,7 +1252,6 @@ namespace MinoTia.EVS.CTSService
 
             //Create a temporary file and open it for writing
             FileStream fileTemporary = File.Open(strDestination, FileMode.Create);
-            FileInfo fileInf = new FileInfo(fileTemporary.Name);
 
             //bytes read so far and by the last read: a network stream cannot seek and may hand out fewer bytes than asked
             int position = 0, numRead = -1;
@@ -1292,7 +1288,6 @@ namespace MinoTia.EVS.CTSService
 
             //Create a temporary file and open it for writing
             FileStream fileTemporary = File.Open(strDestination, FileMode.Create);
-            FileInfo fileInf = new FileInfo(fileTemporary.Name);
 
             //check if the lengt of the file
             while (!((fileSource.Length - fileSource.Position) < bufferSize))
@@ -1306,7 +1301,7 @@ namespace MinoTia.EVS.CTSService
 
             if ((fileSource.Position < fileSource.Length))
             {
-                bufferSize = int.Parse(fileSource.Length.ToString()) - int.Parse(fileSource.Position.ToString());
+                bufferSize = (int)(fileSource.Length - fileSource.Position);
                 fileSource.Read(byteReader, 0, bufferSize);
                 fileTemporary.Write(byteReader, 0, bufferSize);
             }
@@ -1354,12 +1349,11 @@ namespace MinoTia.EVS.CTSService
         private string GetConnectionString()
         {
             using ( new FunctionTracer( MethodBase.GetCurrentMethod() ) ) {
-            string _fileName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string _datasetPath = ConfigurationManager.ServiceAppSettings["DatasetPath"];
             string _ret = null;
             XmlDocument _configDocument = new XmlDocument();
             _configDocument.XmlResolver = null;
-            _configDocument.Load(Path.Combine(Path.Combine(_fileName, _datasetPath), "Connections.xml"));
+            _configDocument.Load(Path.Combine(Path.Combine(applicationFolderName, _datasetPath), "Connections.xml"));
             foreach (XmlNode node in _configDocument.ChildNodes)
             {
                 _ret = GetConnectionFromXml(node);
